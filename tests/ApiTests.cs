@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Printing;
 using System.IO;
 using System.Text;
 using Xunit;
@@ -70,6 +71,28 @@ namespace LibPdfium.Tests
 				// Half scale: the square's centre (200, 200) lies at pixel (100, 296).
 				Assert.True(IsRed(image.GetPixel(100, 296)));
 				Assert.Equal(Color.White.ToArgb(), image.GetPixel(20, 20).ToArgb());
+			}
+		}
+
+		[Fact]
+		public void PrintGivesOnePreviewPageAPdfPageEachTime()
+		{
+			using (var doc = PdfDocument.Load(Pdf()))
+			{
+				var print = doc.CreatePrintDocument();
+				for (int run = 0; run < 2; run++)
+				{
+					var preview = new PreviewPrintController();
+					print.PrintController = preview;
+					print.Print();
+					var pages = preview.GetPreviewPageInfo();
+					Assert.Equal(2, pages.Length);
+					// The first page fills the sheet's width, so the square's centre lies at (200, 592) points times that scale.
+					var first = new Bitmap(pages[0].Image);
+					var scale = first.Width / 612f;
+					Assert.True(IsRed(first.GetPixel((int)(200 * scale), (int)(592 * scale))));
+					Assert.Equal(Color.White.ToArgb(), first.GetPixel(20, 20).ToArgb());
+				}
 			}
 		}
 
