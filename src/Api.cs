@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Collections.Generic;
 using System.Linq;
+using System.Drawing;
 using System.Drawing.Printing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -61,8 +62,8 @@ namespace LibPdfium
 			// one Windows version fails on another.
 			var decoded_key = string.Concat("1181#", Environment.OSVersion.Version.ToString());
 			if (key != decoded_key) throw new Exception("PdfToImage Key Invalid");
-			var doc = PdfDocument.Load(PdfData);
-			var renderer = new PdfRenderer();
+			using var doc = PdfDocument.Load(PdfData);
+			using var renderer = new PdfRenderer();
 			renderer.Load(doc);
 			var dpi = 72d;
 			var outputFiles = new List<string>();
@@ -142,8 +143,12 @@ namespace LibPdfium
 				{ ImageType.Tiff, ImageFormat.Tiff },
 				{ ImageType.MultiPageTiff, ImageFormat.Tiff }
 			}[ImageFileType];
+			// Several pages of a multi-page TIFF go into the first page's file, one frame a page.
+			var multiPageTiff = ImageFileType == ImageType.MultiPageTiff && which_pages.Count() > 1;
+			var tiffFrames = new EncoderParameters(1);
+			Image tiff = null;
 			// Page numbers are one-based and are rendered in the order given; duplicates render
-			// again and overwrite the same file.
+			// again and overwrite the same file, or add a frame to a multi-page TIFF.
 			foreach (var PageNumberOneBased in which_pages)
 			{
 				var PageNumberZeroBased = PageNumberOneBased - 1;
@@ -187,6 +192,12 @@ namespace LibPdfium
 						(float)(int)dpi, (float)(int)dpi, PdfRenderFlags.ForPrinting | PdfRenderFlags.ForceHalftone))
 					{
 
+						if (tiff != null)
+						{
+							tiffFrames.Param[0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
+							tiff.SaveAdd(img2, tiffFrames);
+							continue;
+						}
 						var thisFileName = filepattern.Replace("*", PageNumberOneBased.ToString());
 						try
 						{
@@ -198,7 +209,15 @@ namespace LibPdfium
 						{
 
 						}
-						img2.Save(thisFileName, im_format);
+						if (multiPageTiff)
+						{
+							var first = (Image)img2.Clone();
+							tiffFrames.Param[0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
+							first.Save(thisFileName, ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == im_format.Guid), tiffFrames);
+							tiff = first;
+						}
+						else
+							img2.Save(thisFileName, im_format);
 						outputFiles.Add(thisFileName);
 					}
 				}
@@ -209,10 +228,12 @@ namespace LibPdfium
 					Console.WriteLine("IronPDF.  Can not render PDF page number " + PageNumberOneBased);
 				}
 			}
-
-
-			renderer.Dispose();
-			doc.Dispose();
+			if (tiff != null)
+			{
+				tiffFrames.Param[0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.Flush);
+				tiff.SaveAdd(tiffFrames);
+				tiff.Dispose();
+			}
 			return outputFiles;
         }
     }
