@@ -71,12 +71,12 @@ namespace LibPdfium
 
 			if (which_pages == null)
 			{
-				var tx = new List<int>();
+				var all_pages = new List<int>();
 				for (int i = 0; i < docPageCount; i++)
 				{
-					tx.Add(i + 1);
+					all_pages.Add(i + 1);
 				}
-				which_pages = tx;
+				which_pages = all_pages;
 			}
 			// Zero or negative limits count as no limit.
 			if (MaxWidth < 1) MaxWidth = null;
@@ -89,20 +89,20 @@ namespace LibPdfium
 			{
 				if (!filepattern.Contains("*"))
 				{
-					var dir1 = System.IO.Path.GetDirectoryName(filepattern);
+					var directory = System.IO.Path.GetDirectoryName(filepattern);
 					var file_name_clean_page = System.IO.Path.GetFileNameWithoutExtension(filepattern);
-					var oroginal_extension = System.IO.Path.GetExtension(filepattern);
-					if (string.IsNullOrWhiteSpace(oroginal_extension))
+					var original_extension = System.IO.Path.GetExtension(filepattern);
+					if (string.IsNullOrWhiteSpace(original_extension))
 					{
 						if (ImageFileType == ImageType.Gif)
-							oroginal_extension = ".gif";
+							original_extension = ".gif";
 						else if (ImageFileType == ImageType.Jpeg)
-							oroginal_extension = ".jpg";
+							original_extension = ".jpg";
 						else if (ImageFileType == ImageType.Png)
-							oroginal_extension = ".png";
+							original_extension = ".png";
 						else if (ImageFileType == ImageType.Tiff || ImageFileType == ImageType.MultiPageTiff)
-							oroginal_extension = ".tiff";
-						else oroginal_extension = ".bmp";
+							original_extension = ".tiff";
+						else original_extension = ".bmp";
 					}
 
 					if (string.IsNullOrWhiteSpace(file_name_clean_page))
@@ -113,7 +113,7 @@ namespace LibPdfium
 					{
 						file_name_clean_page += "_page_*";
 					}
-					filepattern = System.IO.Path.Combine(dir1, file_name_clean_page + oroginal_extension);
+					filepattern = System.IO.Path.Combine(directory, file_name_clean_page + original_extension);
 				}
 			}
 			if (ImageFileType == ImageType.Default)
@@ -188,14 +188,14 @@ namespace LibPdfium
 				{
 					// Width and height are truncated to whole pixels, so the result never exceeds
 					// the requested maximum.
-					using (var img2 = doc.Render(PageNumberZeroBased, (int)scaledWidth, (int)scaledHeight,
+					using (var image = doc.Render(PageNumberZeroBased, (int)scaledWidth, (int)scaledHeight,
 						(float)(int)dpi, (float)(int)dpi, PdfRenderFlags.ForPrinting | PdfRenderFlags.ForceHalftone))
 					{
 
 						if (tiff != null)
 						{
 							tiffFrames.Param[0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.FrameDimensionPage);
-							tiff.SaveAdd(img2, tiffFrames);
+							tiff.SaveAdd(image, tiffFrames);
 							continue;
 						}
 						var thisFileName = filepattern.Replace("*", PageNumberOneBased.ToString());
@@ -211,13 +211,13 @@ namespace LibPdfium
 						}
 						if (multiPageTiff)
 						{
-							var first = (Image)img2.Clone();
+							var first = (Image)image.Clone();
 							tiffFrames.Param[0] = new EncoderParameter(Encoder.SaveFlag, (long)EncoderValue.MultiFrame);
 							first.Save(thisFileName, ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == im_format.Guid), tiffFrames);
 							tiff = first;
 						}
 						else
-							img2.Save(thisFileName, im_format);
+							image.Save(thisFileName, im_format);
 						outputFiles.Add(thisFileName);
 					}
 				}
