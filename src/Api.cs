@@ -170,17 +170,15 @@ namespace LibPdfium
 				{
 					// A 612x792 page with MaxWidth 1224 and MaxHeight 1000 gives ratios 2.0 and
 					// about 1.26, so the image is about 773x1000.
-					var result1 = (double)MaxWidth.Value / (double)ogSize.Width;
-					var result2 = (double)MaxHeight.Value / (double)ogSize.Height;
-					scale = Math.Min(result1, result2);
+					scale = Math.Min((double)MaxWidth.Value / ogSize.Width, (double)MaxHeight.Value / ogSize.Height);
 				}
 				else if (MaxWidth.HasValue)
 				{
-					scale = (double)MaxWidth.Value / (double)ogSize.Width;
+					scale = (double)MaxWidth.Value / ogSize.Width;
 				}
 				else if (MaxHeight.HasValue)
 				{
-					scale = (double)MaxHeight.Value / (double)ogSize.Height;
+					scale = (double)MaxHeight.Value / ogSize.Height;
 				}
 				var scaledWidth = ogSize.Width * scale;
 				var scaledHeight = ogSize.Height * scale;
@@ -189,7 +187,7 @@ namespace LibPdfium
 					// Width and height are truncated to whole pixels, so the result never exceeds
 					// the requested maximum.
 					using (var image = doc.Render(PageNumberZeroBased, (int)scaledWidth, (int)scaledHeight,
-						(float)(int)dpi, (float)(int)dpi, PdfRenderFlags.ForPrinting | PdfRenderFlags.ForceHalftone))
+						(float)dpi, (float)dpi, PdfRenderFlags.ForPrinting | PdfRenderFlags.ForceHalftone))
 					{
 
 						if (tiff != null)
